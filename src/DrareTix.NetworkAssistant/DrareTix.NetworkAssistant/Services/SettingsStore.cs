@@ -21,7 +21,7 @@ public static class SettingsStore
         if (!File.Exists(SettingsPath)) return new AppSettings();
         try
         {
-            await using var stream = File.OpenRead(SettingsPath);
+            using var stream = File.OpenRead(SettingsPath);
             var settings = await JsonSerializer.DeserializeAsync<AppSettings>(stream, Json) ?? new AppSettings();
             Normalize(settings);
             return settings;
@@ -39,7 +39,7 @@ public static class SettingsStore
         EnsureDirectories();
         Normalize(settings);
         var temporary = SettingsPath + ".tmp";
-        await using (var stream = File.Create(temporary))
+        using (var stream = File.Create(temporary))
         {
             await JsonSerializer.SerializeAsync(stream, settings, Json);
         }

@@ -72,7 +72,7 @@ public static class TrafficUsageStore
         if (!File.Exists(StorePath)) return new(StringComparer.Ordinal);
         try
         {
-            await using var stream = File.OpenRead(StorePath);
+            using var stream = File.OpenRead(StorePath);
             var result = await JsonSerializer.DeserializeAsync<Dictionary<string, UsageRecord>>(stream, Json);
             return result ?? new(StringComparer.Ordinal);
         }
@@ -86,7 +86,7 @@ public static class TrafficUsageStore
     private static async Task SaveAsync(Dictionary<string, UsageRecord> records)
     {
         var temporary = StorePath + ".tmp";
-        await using (var stream = File.Create(temporary))
+        using (var stream = File.Create(temporary))
         {
             await JsonSerializer.SerializeAsync(stream, records, Json);
         }

@@ -54,7 +54,7 @@ public sealed class AppController : IAsyncDisposable
     public AppController(AppSettings settings)
     {
         Settings = settings;
-        Settings.ApiBaseUrl = "https://api.service.example/api/v1";
+        Settings.ApiBaseUrl = Environment.GetEnvironmentVariable("DRARETIX_API_BASE_URL") ?? "https://api.service.example/api/v1";
         Api = new ApiClient(settings.ApiBaseUrl, CredentialStore.ReadToken());
         Core.LogReceived += (_, message) => StatusText = message;
         Core.ConnectionStateChanged += (_, _) => RaiseStateChanged();
@@ -888,7 +888,7 @@ public sealed class AppController : IAsyncDisposable
             return await Core.VerifyProxyAsync(Settings);
         }
 
-        string[] probes = [
+        string[] probes = WindowsIntegration.ProbeOverride is { } probeOverride ? [probeOverride] : [
             "https://www.msftconnecttest.com/connecttest.txt",
             "https://connectivitycheck.gstatic.com/generate_204"
         ];
@@ -917,7 +917,7 @@ public sealed class AppController : IAsyncDisposable
         try
         {
             using var ping = new System.Net.NetworkInformation.Ping();
-            var reply = await ping.SendPingAsync("1.1.1.1", 2500);
+            var reply = await ping.SendPingAsync(WindowsIntegration.ProbeOverride is { } probe ? new Uri(probe).Host : "1.1.1.1", 2500);
             return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
         }
         catch
@@ -928,7 +928,7 @@ public sealed class AppController : IAsyncDisposable
 
     public async Task SaveSettingsAsync()
     {
-        Settings.ApiBaseUrl = "https://api.service.example/api/v1";
+        Settings.ApiBaseUrl = Environment.GetEnvironmentVariable("DRARETIX_API_BASE_URL") ?? "https://api.service.example/api/v1";
         Settings.StartupPreferenceConfigured = true;
         Api.SetBaseUrl(Settings.ApiBaseUrl);
         WindowsIntegration.SetStartWithWindows(Settings.StartWithWindows);

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# 在本机启动辰星网络助手：构建，启动 stubs/ 中的服务端替身，并用环境设置把程序指向它。
+# 在本机启动辰星网络助手：构建，启动 stubs/ 中的服务端替身、放好 mihomo 替身，并用环境设置把程序指向它们。
 # 没有屏幕时在 xvfb-run 下运行。参数原样传给程序（例如 --background）。
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -9,6 +9,9 @@ export DRARETIX_DATA_DIR="${DRARETIX_DATA_DIR:-$HOME/.local/share/SyleVia}"
 export DRARETIX_API_BASE_URL="http://127.0.0.1:$port/api/v1"
 export DRARETIX_PROBE_URL="http://127.0.0.1:$port/generate_204"
 export FONTCONFIG_FILE="$PWD/fonts.conf"
+# 把 mihomo 替身放到 MihomoService 查找内核的位置（数据目录下的 core/）。
+mkdir -p "$DRARETIX_DATA_DIR/core"
+cp stubs/Mihomo/bin/Debug/net10.0/* "$DRARETIX_DATA_DIR/core/"
 
 dotnet stubs/ApiServer/bin/Debug/net10.0/ApiServer.dll --urls "http://127.0.0.1:$port" &
 api=$!

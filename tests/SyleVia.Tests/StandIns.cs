@@ -22,6 +22,12 @@ public sealed class StandIns : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true
         })!;
+        // 把 mihomo 替身放到 MihomoService 查找内核的位置。
+        SettingsStore.EnsureDirectories();
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(StubPath("Mihomo", "mihomo"))!))
+        {
+            File.Copy(file, Path.Combine(SettingsStore.CoreDirectory, Path.GetFileName(file)), true);
+        }
         _apiServer.BeginOutputReadLine();
         _apiServer.BeginErrorReadLine();
         Environment.SetEnvironmentVariable("DRARETIX_API_BASE_URL", BaseUrl + "/api/v1");

@@ -94,6 +94,25 @@ public sealed class AccountTests
     }
 
     [Fact]
+    public async Task MembershipRecheckLogsOutWhenTheServerRevokedTheToken()
+    {
+        await using var controller = StandIns.NewController();
+        await controller.RegisterAsync(StandIns.NewPhone(), "secret-7");
+        await controller.RevalidateMembershipAsync();
+        Assert.True(controller.IsAuthenticated);
+
+        using (var client = new HttpClient())
+        {
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CredentialStore.ReadToken());
+            (await client.PostAsync(_standIns.BaseUrl + "/api/v1/auth/logout", null)).EnsureSuccessStatusCode();
+        }
+
+        await Assert.ThrowsAsync<ApiException>(controller.RevalidateMembershipAsync);
+        Assert.False(controller.IsAuthenticated);
+        Assert.Null(CredentialStore.ReadToken());
+    }
+
+    [Fact]
     public async Task WechatOrderShowsAReadableQrCodeAndAppliesTheMembershipOncePaid()
     {
         await using var controller = StandIns.NewController();
@@ -147,6 +166,20 @@ public sealed class AccountTests
         Assert.DoesNotContain("日本东京01", File.ReadAllText(SecureProfileStore.GetPath(profile.Id)));
         Assert.Equal(new[] { "日本东京01", "美国俄勒冈01", "香港01", "新加坡01" }, controller.Nodes.Select(x => x.Name));
         Assert.Equal("日本 · 东京", controller.Nodes[0].Region);
+    }
+
+    [Fact]
+    public async Task SyncAllLinesFromTheTrayUpdatesEveryProfile()
+    {
+        await using var controller = StandIns.NewController();
+        await controller.RegisterAsync(StandIns.NewPhone(), "secret-8");
+        var profile = Assert.Single(controller.Settings.Subscriptions);
+        profile.LastUpdatedAt = null;
+
+        await controller.UpdateAllSubscriptionsAsync();
+
+        Assert.NotNull(profile.LastUpdatedAt);
+        Assert.Equal(4, profile.NodeCount);
     }
 
     [Fact]

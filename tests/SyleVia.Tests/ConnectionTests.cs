@@ -52,6 +52,10 @@ public sealed class ConnectionTests
         Assert.True(controller.Core.Running && controller.Core.Connected);
         Assert.Equal("日本东京01", controller.Core.ActiveNode);
         Assert.Equal((1, $"127.0.0.1:{controller.Settings.MixedPort}"), ((int)SystemProxy().Enable!, (string)SystemProxy().Server!));
+        // 连接期间的守护：系统代理被别的程序关掉后重新打开。
+        using (var key = Registry.CurrentUser.CreateSubKey(InternetSettings)) key.SetValue("ProxyEnable", 0, RegistryValueKind.DWord);
+        WindowsIntegration.EnsureProxy(controller.Settings.MixedPort);
+        Assert.Equal(1, (int)SystemProxy().Enable!);
         var afterVerification = controller.EffectiveTrafficUsedBytes;
         Assert.True(afterVerification > 0);
         Assert.True(await controller.Core.VerifyProxyAsync(controller.Settings));

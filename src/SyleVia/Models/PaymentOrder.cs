@@ -24,8 +24,8 @@ public static class PaymentStatus
 {
     public static PaymentState Parse(string? status) => status?.Trim().ToLowerInvariant() switch
     {
-        "paid" or "success" or "succeeded" or "completed" => PaymentState.Paid,
-        "failed" or "error" => PaymentState.Failed,
+        "paid" => PaymentState.Paid,
+        "failed" => PaymentState.Failed,
         "cancelled" or "canceled" => PaymentState.Cancelled,
         "expired" or "closed" => PaymentState.Expired,
         _ => PaymentState.Pending

@@ -56,7 +56,10 @@ public sealed class StandIns : IDisposable
         return new AppController(settings ?? new AppSettings());
     }
 
-    public static string NewPhone() => "139" + new Random().Next(10_000_000, 99_999_999);
+    private static readonly Random Random = new();
+    private static readonly HashSet<int> GivenPorts = [];
+
+    public static string NewPhone() => "139" + Random.Next(10_000_000, 99_999_999);
 
     /// <summary>测试自己的支付调用：替身只在这里把订单标为已支付。</summary>
     public async Task PayAsync(string orderNo)
@@ -74,13 +77,17 @@ public sealed class StandIns : IDisposable
         return Path.Combine(root.FullName, "stubs", project, "bin", configuration, "net10.0", file);
     }
 
+    /// <summary>一个空闲的环回端口，本次测试中不会重复发出。</summary>
     public static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            if (GivenPorts.Add(port)) return port;
+        }
     }
 
     public void Dispose()

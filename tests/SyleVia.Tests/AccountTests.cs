@@ -81,11 +81,7 @@ public sealed class AccountTests
         Assert.Equal(phone, restarted.User?.Account);
         Assert.Equal(4, restarted.Plans.Count);
 
-        using (var client = new HttpClient())
-        {
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CredentialStore.ReadToken());
-            (await client.PostAsync(_standIns.BaseUrl + "/api/v1/auth/logout", null)).EnsureSuccessStatusCode();
-        }
+        await _standIns.RevokeAsync(CredentialStore.ReadToken());
         await using var revoked = new AppController(new AppSettings());
         await revoked.InitializeAsync();
 
@@ -101,11 +97,7 @@ public sealed class AccountTests
         await controller.RevalidateMembershipAsync();
         Assert.True(controller.IsAuthenticated);
 
-        using (var client = new HttpClient())
-        {
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", CredentialStore.ReadToken());
-            (await client.PostAsync(_standIns.BaseUrl + "/api/v1/auth/logout", null)).EnsureSuccessStatusCode();
-        }
+        await _standIns.RevokeAsync(CredentialStore.ReadToken());
 
         await Assert.ThrowsAsync<ApiException>(controller.RevalidateMembershipAsync);
         Assert.False(controller.IsAuthenticated);

@@ -68,6 +68,14 @@ public sealed class StandIns : IDisposable
         (await client.PostAsync($"{BaseUrl}/testing/orders/{orderNo}/pay", null)).EnsureSuccessStatusCode();
     }
 
+    /// <summary>在服务端撤销令牌，就像它在另一处被退出登录。</summary>
+    public async Task RevokeAsync(string? token)
+    {
+        using var client = new HttpClient();
+        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        (await client.PostAsync(BaseUrl + "/api/v1/auth/logout", null)).EnsureSuccessStatusCode();
+    }
+
     public static string StubPath(string project, string file)
     {
         var testDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);

@@ -36,11 +36,12 @@ closed.Stop();
 
 string BaseUrl(HttpRequest request) => $"{request.Scheme}://{request.Host}";
 IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
-Account? Authenticate(HttpRequest request)
+string BearerToken(HttpRequest request)
 {
     var header = request.Headers.Authorization.ToString();
-    return header.StartsWith("Bearer ", StringComparison.Ordinal) && tokens.TryGetValue(header[7..].Trim(), out var account) ? account : null;
+    return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..].Trim() : string.Empty;
 }
+Account? Authenticate(HttpRequest request) => tokens.TryGetValue(BearerToken(request), out var account) ? account : null;
 object UserView(Account account, HttpRequest request) => new
 {
     account = account.Phone,
@@ -83,12 +84,7 @@ api.MapPost("/auth/login", (Credentials body, HttpRequest request) =>
         : Error(401, "账号或密码错误"));
 
 api.MapPost("/auth/logout", (HttpRequest request) =>
-{
-    var header = request.Headers.Authorization.ToString();
-    return header.StartsWith("Bearer ", StringComparison.Ordinal) && tokens.TryRemove(header[7..].Trim(), out _)
-        ? Results.NoContent()
-        : Error(401, "登录已失效，请重新登录");
-});
+    tokens.TryRemove(BearerToken(request), out _) ? Results.NoContent() : Error(401, "登录已失效，请重新登录"));
 
 api.MapGet("/me", (HttpRequest request) =>
     Authenticate(request) is { } account ? Results.Json(UserView(account, request)) : Error(401, "登录已失效，请重新登录"));

@@ -86,6 +86,8 @@ namespace SyleVia.UI
             base.OnMouseUp(e);
         }
 
+        protected override bool IsInputKey(Keys keyData) => keyData is Keys.Left or Keys.Right or Keys.Up or Keys.Down || base.IsInputKey(keyData);
+
         protected override void OnKeyDown(KeyEventArgs e)
         {
             var modes = new[] { "rule", "global", "direct" };

@@ -30,5 +30,5 @@ public static class SecureProfileStore
     }
     public static void Delete(Guid id) { if (File.Exists(GetPath(id))) File.Delete(GetPath(id)); DeleteLegacy(id); }
     private static string LegacyPath(Guid id) => Path.Combine(SettingsStore.ProfilesDirectory, $"{id}.yaml");
-    private static void DeleteLegacy(Guid id) { var p = LegacyPath(id); if (File.Exists(p)) File.Delete(p); }
+    private static void DeleteLegacy(Guid id) { var path = LegacyPath(id); if (File.Exists(path)) File.Delete(path); }
 }

@@ -5,7 +5,7 @@ namespace SyleVia.UI;
 /// <summary>全局快捷键 Ctrl+Shift+C（热键编号 0xC601），由 MainForm.WndProc 切换连接。</summary>
 public static class GlobalHotKey
 {
-    private const int HotKeyId = 0xC601;
+    public const int HotKeyId = 0xC601;
     private const uint ModControl = 0x0002;
     private const uint ModShift = 0x0004;
     private const uint ModNoRepeat = 0x4000;

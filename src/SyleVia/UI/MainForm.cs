@@ -474,7 +474,7 @@ public sealed class MainForm : Form
 
     protected override void WndProc(ref Message m)
     {
-        if (m.Msg == 0x0312 && m.WParam.ToInt32() == 0xC601)
+        if (m.Msg == 0x0312 && m.WParam.ToInt32() == GlobalHotKey.HotKeyId)
             _ = SafeAsync(_controller.ToggleConnectionAsync);
         base.WndProc(ref m);
     }
@@ -498,9 +498,9 @@ public sealed class MainForm : Form
         }
 
         _content.SuspendLayout();
-        var fullSizedPage = _content.Controls.Cast<Control>().ToArray();
+        var previousPage = _content.Controls.Cast<Control>().ToArray();
         _content.Controls.Clear();
-        foreach (var control in fullSizedPage) control.Dispose();
+        foreach (var control in previousPage) control.Dispose();
 
         Control page = _page switch
         {

@@ -332,7 +332,7 @@ public sealed class MainForm : Form
         BorderGradientColors = Theme.SpectrumColors(Theme.StableSpectrumIndex(text) + 1, 245),
         GradientAngle = 12,
         ForeColor = Theme.SpectrumText(text, false),
-        Font = Theme.UiFont(8.4640f, FontStyle.Bold)
+        Font = Theme.UiFont(8.5f, FontStyle.Bold)
     };
 
     private void UpdateAccountEntries()
@@ -423,7 +423,7 @@ public sealed class MainForm : Form
                 BorderGradientColors = Theme.SpectrumColors(Theme.StableSpectrumIndex(text) + 2, 205),
                 ForeColor = Theme.SpectrumText(text, true),
                 TextPlacement = ContentAlignment.MiddleLeft,
-                Font = Theme.UiFont(8.832001f, FontStyle.Bold)
+                Font = Theme.UiFont(9f, FontStyle.Bold)
             };
             button.Click += (_, _) =>
             {

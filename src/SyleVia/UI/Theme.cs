@@ -451,12 +451,8 @@ public static class Theme
         foreach (var capture in snapshot)
         {
             var target = capture.Control;
-            var currentOwned = capture.WasOwned;
-            var family = capture.FontFamily;
-            var currentSize = capture.FontSize;
-            var style = capture.FontStyle;
-            var scaled = Math.Max(7.5f, MathF.Round(currentSize * factor * 2f) / 2f);
-            var font = new Font(family, scaled, style, GraphicsUnit.Point);
+            var scaled = Math.Max(7.5f, MathF.Round(capture.FontSize * factor * 2f) / 2f);
+            var font = new Font(capture.FontFamily, scaled, capture.FontStyle, GraphicsUnit.Point);
             OwnedFonts.Add(font, OwnedFontMarker);
             target.Font = font;
             target.Disposed += (_, _) =>
@@ -464,7 +460,7 @@ public static class Theme
                 OwnedFonts.Remove(font);
                 font.Dispose();
             };
-            if (currentOwned)
+            if (capture.WasOwned)
             {
                 OwnedFonts.Remove(capture.OriginalFont);
                 capture.OriginalFont.Dispose();

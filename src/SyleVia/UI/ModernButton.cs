@@ -43,7 +43,8 @@ namespace SyleVia.UI
         protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
 
         protected override void OnPaint(PaintEventArgs e)
-        { OnPaintBackground(e);
+        {
+            OnPaintBackground(e);
             VectorRender.Configure(e.Graphics);
             if (Width < 3 || Height < 3) return;
             var inset = 1.35f;

@@ -21,7 +21,7 @@ namespace SyleVia.UI
         public PaymentDialog(AppController controller, PaymentOrder order)
         {
             _controller = controller; _order = order;
-AutoScaleMode = AutoScaleMode.Dpi; DoubleBuffered = true; ResizeRedraw = true;
+            AutoScaleMode = AutoScaleMode.Dpi; DoubleBuffered = true; ResizeRedraw = true;
             Text = "会员支付"; ClientSize = new Size(520, 620); StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; BackColor = Theme.Background; ForeColor = Theme.Text; Icon = Theme.AppIcon; Theme.EnableDarkTitleBar(this);
             Controls.Add(_status);
             Controls.Add(new RainbowLabel
@@ -127,8 +127,7 @@ AutoScaleMode = AutoScaleMode.Dpi; DoubleBuffered = true; ResizeRedraw = true;
                 }
             }
             catch (OperationCanceledException) { }
-            catch (Exception exception) { _status.Text = "查询支付状态失败：" + exception.Message;
-            }
+            catch (Exception exception) { _status.Text = "查询支付状态失败：" + exception.Message; }
             finally { _polling = false; if (!_terminal && !_closed.IsCancellationRequested && !IsDisposed) _timer.Start(); }
         }
 

@@ -32,7 +32,8 @@ namespace SyleVia.UI
         }
 
         protected override void OnPaint(PaintEventArgs e)
-        { OnPaintBackground(e);
+        {
+            OnPaintBackground(e);
             VectorRender.Configure(e.Graphics);
             var options = new[] { "规则（推荐）", "全局", "直连" };
             var details = new[] { "智能分流", "全部代理", "不走代理" };

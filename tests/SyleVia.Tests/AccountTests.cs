@@ -76,6 +76,15 @@ public sealed class AccountTests
         var phone = StandIns.NewPhone();
         await StandIns.NewController().RegisterAsync(phone, "secret-3");
 
+        // 离线启动：取不到套餐也照常初始化，登录凭证留到联网后再恢复。
+        Environment.SetEnvironmentVariable("DRARETIX_API_BASE_URL", $"http://127.0.0.1:{StandIns.FreePort()}/api/v1");
+        await using (var offline = new AppController(new AppSettings()))
+        {
+            Environment.SetEnvironmentVariable("DRARETIX_API_BASE_URL", _standIns.BaseUrl + "/api/v1");
+            await offline.InitializeAsync();
+            Assert.False(offline.IsAuthenticated);
+        }
+
         await using var restarted = new AppController(new AppSettings());
         await restarted.InitializeAsync();
         Assert.Equal(phone, restarted.User?.Account);

@@ -62,7 +62,15 @@ public sealed class AppController : IAsyncDisposable
 
     public async Task InitializeAsync()
     {
-        Plans = await Api.GetPlansAsync();
+        try
+        {
+            Plans = await Api.GetPlansAsync();
+        }
+        catch (Exception ex)
+        {
+            CrashReporter.Log("加载套餐：" + ex.Message);
+        }
+
         var token = CredentialStore.ReadToken();
         if (string.IsNullOrWhiteSpace(token))
         {

@@ -90,7 +90,9 @@ public sealed class MihomoService : IAsyncDisposable
             if (process.HasExited)
             {
                 _process = null;
-                throw new InvalidOperationException($"mihomo 内核启动失败（退出码 {process.ExitCode}），请查看日志。");
+                var exitCode = process.ExitCode;
+                process.Dispose();
+                throw new InvalidOperationException($"mihomo 内核启动失败（退出码 {exitCode}），请查看日志。");
             }
             try
             {

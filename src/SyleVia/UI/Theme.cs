@@ -497,7 +497,7 @@ public static class Theme
                 {
                     DwmSetWindowAttribute(form.Handle, 19, ref enabled, sizeof(int));
                 }
-                DwmSetWindowAttribute(form.Handle, 38, ref rounded, sizeof(int));
+                DwmSetWindowAttribute(form.Handle, 33, ref rounded, sizeof(int));
             }
             catch
             {
